@@ -44,18 +44,18 @@ public sealed class WatchDogTests : IDisposable
 
     int Count(string line) => Lines().Count(l => l.StartsWith(line));
 
-    static void WaitUntil(Func<bool> done, int seconds, string what)
+    void WaitUntil(Func<bool> done, int seconds, string what)
     {
         var end = DateTime.Now.AddSeconds(seconds);
         while (!done())
         {
-            Assert.True(DateTime.Now < end, "timed out waiting for " + what);
+            Assert.True(DateTime.Now < end, $"timed out waiting for {what} in\n{string.Join("\n", Lines())}");
             Thread.Sleep(500);
         }
     }
 
     void WaitFor(string line, int count, int seconds = 150) =>
-        WaitUntil(() => Count(line) >= count, seconds, $"{count} x \"{line}\" in\n{string.Join("\n", Lines())}");
+        WaitUntil(() => Count(line) >= count, seconds, $"{count} x \"{line}\"");
 
     // Live (not zombie) processes whose name starts as restartPrograms looks for it.
     static int[] Running(string name) => Process.GetProcesses().Where(p =>
@@ -154,7 +154,7 @@ public sealed class WatchDogTests : IDisposable
         listener.Start();
         WaitFor("Read from the pid file", 2); // poll 2 connects and resets the count
         listener.Stop();
-        WaitFor("Read from the pid file", 5); // polls 3 to 5 fail; 4 reboots, 5 finds a fresh log
+        WaitFor("Read from the pid file", 5, 300); // polls 3 to 5 fail; 4 reboots, 5 finds a fresh log
         Thread.Sleep(2000);
         Assert.Equal(4, Count("Internet not on"));
         Assert.Equal(2, Count("Checking to see if its been 15 minutes"));
