@@ -3,8 +3,9 @@
 # reads each of them as one relative file name with backslashes in it.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
-mkdir -p "${1:-$stubs/../run}"
-cd "${1:-$stubs/../run}"
+dir=${1:-$stubs/../run}
+mkdir -p "$dir"
+cd "$dir"
 mkdir -p 'C:\Program Files\IxravelRobotApplication\'
 cp "$stubs/skype.sh" 'c:\program files\skype\phone\skype.exe'
 cp "$stubs/robot.sh" 'C:\Program Files\IxravelRobotApplication\IxraVel_Robot_Application.exe'

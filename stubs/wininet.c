@@ -10,9 +10,9 @@
 int InternetCheckConnection(const char *url, int flags, int reserved)
 {
     char host[256], port[16] = "80";
-    const char *target = getenv("WININET_HOST");
+    const char *target = getenv("WININET_HOST"), *scheme = strstr(url, "://");
     if (target == NULL)
-        target = strstr(url, "://") ? strstr(url, "://") + 3 : url;
+        target = scheme ? scheme + 3 : url;
     if (sscanf(target, "%255[^:/]:%15[0-9]", host, port) < 1)
         return 0;
     struct addrinfo hints = {.ai_socktype = SOCK_STREAM}, *addresses;
