@@ -101,6 +101,7 @@ namespace selfWatchDogConsole
                     {
                         minutes_elapsed = 0;
                         last_count = present_count;
+                        count_zero = 0;
                     }
 
                     // A failed check increments internetCount each minute, so a reboot is
@@ -170,14 +171,21 @@ namespace selfWatchDogConsole
             // killed, not just one instance.
             foreach (Process thisProc in runningProcesses)
             {
-                if (thisProc.ProcessName.StartsWith("Skype"))
+                try
                 {
-                    thisProc.Kill();
+                    if (thisProc.ProcessName.StartsWith("Skype"))
+                    {
+                        thisProc.Kill();
+                    }
+                    if (thisProc.ProcessName.StartsWith("IxraVel"))
+                    {
+                        Console.WriteLine("Killing {0}", thisProc.ProcessName);
+                        thisProc.Kill();
+                    }
                 }
-                if (thisProc.ProcessName.StartsWith("IxraVel"))
+                catch (Exception)
                 {
-                    Console.WriteLine("Killing {0}", thisProc.ProcessName);
-                    thisProc.Kill();
+                    // A process that has already exited or may not be killed is passed over.
                 }
             }
 
