@@ -122,8 +122,7 @@ namespace selfWatchDogConsole
                             sr.Close();
                             if (thisLine.Length > 2)
                             {
-                                string input = thisLine;
-                                string[] words = input.Split('-');
+                                string[] words = thisLine.Split('-');
 
                                 // Log lines are written as "<long time> <long date> - <message>",
                                 // so the text before the first '-' is parsed back as the timestamp
