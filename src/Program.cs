@@ -67,7 +67,7 @@ namespace selfWatchDogConsole
                     }
 
                     // Convert.ToInt32 throws on non-numeric text, including the empty string left
-                    // after restartPrograms on line 66; the outer catch then counts it as an
+                    // after the restartPrograms call above; the outer catch then counts it as an
                     // elapsed minute.
                     present_count = Convert.ToInt32(file_output);
                     if (present_count == 0)
